@@ -15,7 +15,7 @@ using SolneDor.ServerExtensionProcessController;
 using System.Threading;
 using System.IO;
 
-namespace SolneDor.ServerExtensionProcessController
+namespace SolneDor.ServerExtension
 {
     public class ProcessManager
     {
@@ -458,7 +458,7 @@ namespace SolneDor.ServerExtensionProcessController
                 prCon.StartInfo = info;
                 // Re-enabled here so a manager stopped earlier restarts after its next exit.
                 IsRestartRequested = true;
-                Controller.Description = Description;
+                Controller.ProcessDescription = Description;
                 Log.Info("Start", "Starting: " + Controller.StartInfo.FileName);
                 ok = false;
                 try

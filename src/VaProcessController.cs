@@ -19,6 +19,7 @@ namespace SolneDor.ServerExtensionProcessController
     public class NetworkDateServer
     {
         private Boolean IsStopServer;
+        public int Port = 13;
 
         public void StopServer()
         {
@@ -28,10 +29,14 @@ namespace SolneDor.ServerExtensionProcessController
         public void StartServer()
         {
             IsStopServer = false;
+            TcpListener listener = new TcpListener(System.Net.IPAddress.Any, Port);
+            listener.Start();
             while (IsStopServer == false)
             {
-                Thread.Sleep(1000);
+                if (listener.Pending()) new Thread(new DateSender().SendDateToClient).Start(listener.AcceptTcpClient());
+                else Thread.Sleep(1000);
             }
+            listener.Stop();
         }
 
         /// <summary>
