@@ -33,8 +33,8 @@ namespace SolneDor.ServerExtension
         #region Control Methods
         delegate bool RestartWaitDelegate();
         /// <summary>
-        /// Negative turns scheduled restarts off; 1 schedules weekly, and any other non-negative
-        /// value, including the default 0, schedules monthly.
+        /// Negative turns scheduled restarts off; 1 or RestartWeekly schedules weekly, and any other
+        /// non-negative value, including the default 0, schedules monthly.
         /// </summary>
         public int RestartMode = 0;
         /// <summary>
@@ -157,7 +157,7 @@ namespace SolneDor.ServerExtension
             Log.Info("RestartFromExitEvent", "Restarting Process [" + Description + "].");
             try
             {
-                Controller.Start();
+                Runstate = Controller.Start();
                 // Schedule reuses the existing timer and only reports when the computed next time
                 // differs from the previous one.
                 Schedule();
@@ -165,6 +165,7 @@ namespace SolneDor.ServerExtension
             catch (Exception ex)
             {
                 Log.Error("RestartFromExitEvent", "Starting Process: " + ex.Message);
+                Runstate = false;
             }
         }
         /// <summary>
@@ -178,7 +179,7 @@ namespace SolneDor.ServerExtension
             if (RestartMode < 0) return;
             if (RestartTimer == null) RestartTimer = new Timer(RestartCallback);
             DateTime oldDT =  NextScheduleProperty;
-            NextScheduleProperty = (RestartMode == 1) ? RestartScheduler.ScheduleWeekly(RestartTimer, RestartMask.DayOfWeek, RestartMask) : RestartScheduler.ScheduleMonthly(RestartTimer, RestartMask.Day, RestartMask);
+            NextScheduleProperty = (RestartMode == 1 || IsRestartWeekly) ? RestartScheduler.ScheduleWeekly(RestartTimer, RestartMask.DayOfWeek, RestartMask) : RestartScheduler.ScheduleMonthly(RestartTimer, RestartMask.Day, RestartMask);
             // Comparing ticks suppresses the message and event when rescheduling yields the same
             // moment.
             if (NextScheduleProperty.Ticks != oldDT.Ticks)
@@ -345,6 +346,8 @@ namespace SolneDor.ServerExtension
             IsProcessRunning = false;
             Log.Info("Controller_ProcessExited","Process [" + Description + "] exited @ [" + ExitTime.ToString("dd.MM.yyyy HH:mm:ss.fff")+ "] with Code [" + ExitCode + "]");
             OnMessage("Process [" + Description + "] exited [" + ExitCode + "].", false, null);
+            // Drops a cancel that Stop signalled while no wait was pending.
+            myARE.Reset();
             if (IsRestartRequested)
             {
                 OnMessage("Waiting [" + RestartDelay.TotalSeconds + "] seconds before restart.", false, null);
@@ -431,6 +434,7 @@ namespace SolneDor.ServerExtension
                 }
                 if (ok && RestartMode >= 0)
                 {
+                    if (RestartTimer != null) RestartTimer.Dispose();
                     RestartTimer = new Timer(RestartCallback);
                     Schedule();
                 }
@@ -469,10 +473,11 @@ namespace SolneDor.ServerExtension
                 {
                     Log.Error("StartingProcess", ex.Message);
                 }
-                // A fresh timer is created on every successful start and Schedule then reuses it;
-                // a failed start schedules nothing.
+                // A fresh timer replaces and disposes the previous one on every successful start and
+                // Schedule then reuses it; a failed start schedules nothing.
                 if (ok && RestartMode >= 0)
                 {
+                    if (RestartTimer != null) RestartTimer.Dispose();
                     RestartTimer = new Timer(RestartCallback);
                     Schedule();
                 }
@@ -541,13 +546,14 @@ namespace SolneDor.ServerExtension
         public string ProcessName { get { return processName; } set { processName = value; } }
         /// <summary>
         /// A non-empty path creates a new IntermissionHandler and stores the path; null or empty
-        /// removes the handler but leaves the previous path returned by the getter.
+        /// removes the handler and clears the path.
         /// </summary>
         public string BatchPath {get{ return batchPath;} 
                             set { 
                                     if (value==null) 
                                     { 
                                         Intermission = null; 
+                                        batchPath = string.Empty;
                                         return; 
                                     } 
                                     else if(value != string.Empty) {
@@ -555,6 +561,7 @@ namespace SolneDor.ServerExtension
                                         batchPath=value;
                                     }else {
                                         Intermission=null;
+                                        batchPath = string.Empty;
                                     }
                                 }}
         /// <summary>

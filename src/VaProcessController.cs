@@ -121,6 +121,7 @@ namespace SolneDor.ServerExtensionProcessController
 
             // A requested day beyond the month's length is clamped to the last day, e.g. day 31 in
             // a 30-day month schedules on the 30th.
+            Int32 requestedDay = dayInMonth;
             if (daysInCurMonth < dayInMonth) dayInMonth = daysInCurMonth;
             DateTime sched = new DateTime(now.Year, now.Month, dayInMonth, time.Hour, time.Minute, time.Second);
             // When this month's slot has passed, the next month is used and the day is clamped
@@ -128,9 +129,9 @@ namespace SolneDor.ServerExtensionProcessController
             if (sched < now)
             {
                 daysInCurMonth = DateTime.DaysInMonth(now.AddMonths(1).Year, now.AddMonths(1).Month);
-                // dayInMonth may already have been lowered for the current month, so a 31 clamped
-                // to 30 stays 30 even if next month has 31 days.
-                if (daysInCurMonth < dayInMonth) dayInMonth = daysInCurMonth;
+                // The requested day is clamped anew, so a 31 clamped to 30 this month is 31 again
+                // when next month has 31 days.
+                dayInMonth = Math.Min(requestedDay, daysInCurMonth);
                 sched = new DateTime(now.AddMonths(1).Year, now.AddMonths(1).Month, dayInMonth, time.Hour, time.Minute, time.Second);
             }
 
@@ -168,6 +169,7 @@ namespace SolneDor.ServerExtensionProcessController
                 // Blocking here delays the restart of the managed process until the batch has
                 // finished.
                 p.WaitForExit();
+                p.Close();
             }
             catch (Exception ex)
             {
@@ -210,7 +212,7 @@ namespace SolneDor.ServerExtensionProcessController
         }
 
         /// <summary>
-        /// Reads exit data, detaches the handlers and clears MyProcess before notifying, so
+        /// Reads exit data, detaches the handlers, closes and clears MyProcess before notifying, so
         /// listeners that restart see a null process and Start does not throw.
         /// </summary>
         private void HandleProcessExit()
@@ -232,6 +234,7 @@ namespace SolneDor.ServerExtensionProcessController
                 }
                 this.MyProcess.Exited -= new EventHandler(this.MyProcess_Exited);
                 this.MyProcess.ErrorDataReceived -= new DataReceivedEventHandler(this.MyProcess_ErrorDataReceived);
+                this.MyProcess.Close();
                 this.MyProcess = null;
                 this.OnProcessExit(exitTime, exitCode);
             }
@@ -362,6 +365,7 @@ namespace SolneDor.ServerExtensionProcessController
                 MyProcess.BeginErrorReadLine();
                 OnProcessStarted();
             }
+            else MyProcess = null;
             return success;
         }
 
@@ -520,8 +524,8 @@ namespace SolneDor.ServerExtensionProcessController
         public event System.EventHandler RunStateChanged;
 
         /// <summary>
-        /// Negative disables scheduled restarts, 1 means weekly, any other non-negative value
-        /// monthly.
+        /// Negative disables scheduled restarts, 1 or RestartWeekly means weekly, any other
+        /// non-negative value monthly.
         /// </summary>
         public int RestartMode;
         public string Description = "";
@@ -660,11 +664,11 @@ namespace SolneDor.ServerExtensionProcessController
             }
             set
             {
-                // Null and empty both disable the batch, but BatchPath keeps returning its
-                // previous value.
+                // Null and empty both disable the batch and clear BatchPath.
                 if (value == null)
                 {
                     this.Intermission = null;
+                    this.BatchPathProperty = String.Empty;
                     return;
                 }
 
@@ -675,7 +679,10 @@ namespace SolneDor.ServerExtensionProcessController
                 }
 
                 else
+                {
                     this.Intermission = null;
+                    this.BatchPathProperty = String.Empty;
+                }
             }
         }
 
@@ -749,7 +756,7 @@ namespace SolneDor.ServerExtensionProcessController
 
         /// <summary>
         /// Set by Stop to end the restart delay early; auto-reset, so one Set cancels one pending
-        /// wait.
+        /// wait, and reset at each exit.
         /// </summary>
         private AutoResetEvent AutoResetEvent = new AutoResetEvent(false);
         private delegate Boolean RestartWaitDelegate();
@@ -812,13 +819,14 @@ namespace SolneDor.ServerExtensionProcessController
             ProcessManager.Log.Info("RestartFromExitEvent", "Restarting Process [" + Description + "].");
             try
             {
-                this.Controller.Start();
+                this.Runstate = this.Controller.Start();
                 // Re-arms the one-shot restart timer for the next weekly or monthly slot.
                 this.Schedule();
             }
             catch (Exception ex)
             {
                 ProcessManager.Log.Error("RestartFromExitEvent", "Starting Process: " + ex.Message);
+                this.Runstate = false;
             }
         }
 
@@ -836,9 +844,9 @@ namespace SolneDor.ServerExtensionProcessController
             }
 
             var oldValue = this.NextScheduleProperty;
-            // Mode 1 is weekly on the pattern's weekday; every other non-negative mode is monthly
-            // on the pattern's day of month.
-            this.NextScheduleProperty = (this.RestartMode == 1) ? RestartScheduler.ScheduleWeekly(this.RestartTimer, this.RestartMask.DayOfWeek, this.RestartMask) : RestartScheduler.ScheduleMonthly(this.RestartTimer, this.RestartMask.Day, this.RestartMask);
+            // Mode 1 or RestartWeekly is weekly on the pattern's weekday; every other non-negative
+            // mode is monthly on the pattern's day of month.
+            this.NextScheduleProperty = (this.RestartMode == 1 || this.IsRestartWeekly) ? RestartScheduler.ScheduleWeekly(this.RestartTimer, this.RestartMask.DayOfWeek, this.RestartMask) : RestartScheduler.ScheduleMonthly(this.RestartTimer, this.RestartMask.Day, this.RestartMask);
 
             // Listeners are notified only when the computed time actually differs.
             if (this.NextScheduleProperty.Ticks != oldValue.Ticks)
@@ -912,6 +920,8 @@ namespace SolneDor.ServerExtensionProcessController
             this.IsProcessRunning = false;
             ProcessManager.Log.Info("Controller_ProcessExited", "Process [" + Description + "] exited @ [" + exitTime.ToString("dd.MM.yyyy HH:mm:ss.fff") + "] with Code [" + exitCode + "]");
             this.OnMessage("Process [" + Description + "] exited [" + exitCode + "].", false, null);
+            // Drops a cancel that Stop signalled while no wait was pending.
+            this.AutoResetEvent.Reset();
 
             // The delay begins for every exit, including crashes and scheduled kills, while a
             // restart is requested.
@@ -962,7 +972,8 @@ namespace SolneDor.ServerExtensionProcessController
 
                 if (result && RestartMode >= 0)
                 {
-                    // A new timer replaces any previous one without disposing it.
+                    // A new timer replaces and disposes any previous one.
+                    if (this.RestartTimer != null) this.RestartTimer.Dispose();
                     this.RestartTimer = new System.Threading.Timer(new System.Threading.TimerCallback(this.RestartCallback));
                     Schedule();
                 }

@@ -87,6 +87,9 @@ public class ProcessManagerTests : IDisposable
         Assert.False(pm.Start(false));
         Assert.Equal(1, Count("error: Could not find Process Executable File."));
         Assert.False(pm.ProcessRunning);
+        Directory.CreateDirectory(Dir + "/bin");
+        Script("server.sh", "exec sleep 10", Dir + "/bin");
+        Assert.True(pm.Start(false));
     }
 
     [Fact]
@@ -127,6 +130,12 @@ public class ProcessManagerTests : IDisposable
         Assert.True(WaitFor(() => Count("RestartDelayCancelled") == 1));
         Assert.Equal(1, Count("Restart Cancelled"));
         Assert.False(pm.Runstate);
+
+        pm.Stop();
+        pm.RestartDelay = TimeSpan.FromSeconds(1);
+        Assert.True(pm.Start(false));
+        Assert.True(WaitFor(() => Count("RestartDelayEnd") == 1));
+        Assert.Equal(1, Count("RestartDelayCancelled"));
     }
 
     [Fact]
@@ -186,6 +195,7 @@ public class ProcessManagerTests : IDisposable
         pm.Message += (s, e, message, error, ex) => Record((error ? "error: " : "") + message);
         pm.Init();
         Assert.True(pm.ProcessNotRunning);
+        pm.Stop();
         Assert.True(pm.Start(false));
         Assert.False(pm.ProcessNotRunning);
         Assert.True(WaitFor(() => Count("Process [old] exited [4].") == 1));
