@@ -268,8 +268,7 @@ namespace SolneDor.ServerExtension
                 return false;
             }
             System.Net.Sockets.NetworkStream networkStream = socketForServer.GetStream();
-            System.Text.ASCIIEncoding asen = new System.Text.ASCIIEncoding();
-            byte[] ba = asen.GetBytes(messageIn);
+            byte[] ba = Encoding.ASCII.GetBytes(messageIn);
             networkStream.Write(ba, 0, ba.Length);
             networkStream.Flush();
             networkStream.Close();
@@ -416,12 +415,11 @@ namespace SolneDor.ServerExtension
             #region Start ProcessUI
             lock (this)
             {
-                ProcessController prCon = Controller;
                 ProcessStartInfo info = new ProcessStartInfo(ProcessPath + @"\" + processName);
                 info.CreateNoWindow = true;
                 info.WorkingDirectory = ProcessPath;
                 info.Arguments = ProcessArguments;
-                prCon.StartInfo = info;
+                Controller.StartInfo = info;
                 IsRestartRequested = true;
                 ok = false;
                 try
@@ -454,12 +452,11 @@ namespace SolneDor.ServerExtension
             #region Start ProcessUI
             lock (this)
             {
-                ProcessController prCon = Controller;
                 ProcessStartInfo info = new ProcessStartInfo(ProcessPath + (x64 ? "64" : "") + @"\" + processName);
                 info.CreateNoWindow = true;
                 info.WorkingDirectory = ProcessPath + (x64 ? "64" : "");
                 info.Arguments = ProcessArguments;
-                prCon.StartInfo = info;
+                Controller.StartInfo = info;
                 // Re-enabled here so a manager stopped earlier restarts after its next exit.
                 IsRestartRequested = true;
                 Controller.ProcessDescription = Description;
