@@ -2,7 +2,7 @@
  * Keeps an external process running through a ProcessController and restarts it after it exits.
  * Init must run first: it creates the controller and wires its events, and Start then builds the
  * start info and launches the process. When the process exits while a restart is requested, a
- * thread-pool wait on myARE runs for RestartDelay. A timeout restarts the process, while Stop
+ * thread-pool wait on RestartCancelEvent runs for RestartDelay. A timeout restarts the process, while Stop
  * signals the event to cancel the restart. Stop, Restart and the scheduled timer all end a running
  * process through Kill, so the exit handler decides what follows, using flags shared between
  * caller threads and these callbacks.
@@ -112,20 +112,20 @@ namespace SolneDor.ServerExtension
         public event EventHandler RestartDelayEnd;
         public event EventHandler RestartDelayCancelled;
         /// <summary>
-        /// Returns true when myARE is signalled before RestartDelayTime elapses, which means a
+        /// Returns true when RestartCancelEvent is signalled before RestartDelayTime elapses, which means a
         /// cancel, and false on timeout; with the default 30 seconds and no Stop it returns false
         /// after 30 seconds.
         /// </summary>
         bool WaitForRestart()
         {
-            return myARE.WaitOne(RestartDelayTime, true);
+            return RestartCancelEvent.WaitOne(RestartDelayTime, true);
         }
         void End_WaitForRestart(IAsyncResult ar)
         {
             RestartWaitDelegate rwd = ar.AsyncState as RestartWaitDelegate;
             // A missing delegate counts as a timeout, so the restart still happens.
-            bool results = rwd != null && rwd.EndInvoke(ar);
-            if (!results)
+            bool cancelled = rwd != null && rwd.EndInvoke(ar);
+            if (!cancelled)
             {
                 RestartFromExitEvent();
                 OnRestartDelayEnd();
@@ -144,7 +144,7 @@ namespace SolneDor.ServerExtension
         /// </summary>
         void Cancel_WaitForRestart()
         {
-            myARE.Set();
+            RestartCancelEvent.Set();
         }
         void RestartFromExitEvent()
         {
@@ -346,7 +346,7 @@ namespace SolneDor.ServerExtension
             Log.Info("Controller_ProcessExited","Process [" + Description + "] exited @ [" + ExitTime.ToString("dd.MM.yyyy HH:mm:ss.fff")+ "] with Code [" + ExitCode + "]");
             OnMessage("Process [" + Description + "] exited [" + ExitCode + "].", false, null);
             // Drops a cancel that Stop signalled while no wait was pending.
-            myARE.Reset();
+            RestartCancelEvent.Reset();
             if (IsRestartRequested)
             {
                 OnMessage("Waiting [" + RestartDelay.TotalSeconds + "] seconds before restart.", false, null);
@@ -503,7 +503,7 @@ namespace SolneDor.ServerExtension
         ProcessController Controller;
         Timer RestartTimer;
         Timer ResponsiveTimer;
-        AutoResetEvent myARE = new AutoResetEvent(false);
+        AutoResetEvent RestartCancelEvent = new AutoResetEvent(false);
         /// <summary>
         /// Kills the running process and relies on the exit handler's delayed restart, so the new
         /// instance appears only after RestartDelay.

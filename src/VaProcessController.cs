@@ -758,7 +758,7 @@ namespace SolneDor.ServerExtensionProcessController
         /// Set by Stop to end the restart delay early; auto-reset, so one Set cancels one pending
         /// wait, and reset at each exit.
         /// </summary>
-        private AutoResetEvent AutoResetEvent = new AutoResetEvent(false);
+        private AutoResetEvent RestartCancelEvent = new AutoResetEvent(false);
         private delegate Boolean RestartWaitDelegate();
 
         public ProcessManager(IProcessController processController)
@@ -781,7 +781,7 @@ namespace SolneDor.ServerExtensionProcessController
         Boolean WaitForRestart()
         {
             // True means the event was set (cancelled), false means the delay elapsed.
-            return this.AutoResetEvent.WaitOne(this.RestartDelay, true);
+            return this.RestartCancelEvent.WaitOne(this.RestartDelay, true);
         }
 
         void End_WaitForRestart(IAsyncResult ar)
@@ -805,7 +805,7 @@ namespace SolneDor.ServerExtensionProcessController
 
         void Cancel_WaitForRestart()
         {
-            this.AutoResetEvent.Set();
+            this.RestartCancelEvent.Set();
         }
 
         private void RestartFromExitEvent()
@@ -921,7 +921,7 @@ namespace SolneDor.ServerExtensionProcessController
             ProcessManager.Log.Info("Controller_ProcessExited", "Process [" + Description + "] exited @ [" + exitTime.ToString("dd.MM.yyyy HH:mm:ss.fff") + "] with Code [" + exitCode + "]");
             this.OnMessage("Process [" + Description + "] exited [" + exitCode + "].", false, null);
             // Drops a cancel that Stop signalled while no wait was pending.
-            this.AutoResetEvent.Reset();
+            this.RestartCancelEvent.Reset();
 
             // The delay begins for every exit, including crashes and scheduled kills, while a
             // restart is requested.
