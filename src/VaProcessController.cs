@@ -88,10 +88,10 @@ namespace SolneDor.ServerExtensionProcessController
             // The delay is measured against a fresh DateTime.Now, so it can come out a few
             // milliseconds shorter than sched minus now.
             TimeSpan ts = sched - DateTime.Now;
-            // Timer.Change takes milliseconds with -1 as the period, so the timer fires once; the
+            // Timer.Change takes milliseconds with Timeout.Infinite as the period, so it fires once; the
             // next restart is armed again only when Schedule runs after the process has been
             // started anew.
-            timer.Change((Int64)ts.TotalMilliseconds, -1);
+            timer.Change((Int64)ts.TotalMilliseconds, Timeout.Infinite);
             return sched;
         }
 
@@ -137,7 +137,7 @@ namespace SolneDor.ServerExtensionProcessController
 
             if (Log.IsInfoEnabled()) Log.Info("ScheduleMonthly", "Scheduling next restart to [" + sched.ToString("ddd, dd.MM.yyyy HH:mm:ss") + "]");
             TimeSpan ts = sched - DateTime.Now;
-            timer.Change((Int64)ts.TotalMilliseconds, -1);
+            timer.Change((Int64)ts.TotalMilliseconds, Timeout.Infinite);
             return sched;
         }
     }
