@@ -71,7 +71,7 @@ namespace SolneDor.ServerExtensionProcessController
         /// Schedules the next restart for the specified weekday and time. 
         /// Scheduling time will be the next, if already passed on current day.
         /// </summary>
-        /// <param name="timer">Assintiated timer</param>
+        /// <param name="timer">Associated timer</param>
         /// <param name="day">Restart weekday</param>
         /// <param name="time">Restart Time</param>
         public static DateTime ScheduleWeekly(System.Threading.Timer timer, DayOfWeek day, DateTime time)
@@ -99,7 +99,7 @@ namespace SolneDor.ServerExtensionProcessController
         /// Schedules the next restart for the specified day in month and time. 
         /// Scheduling time will be the next, if already passed on current day.
         /// </summary>
-        /// <param name="timer">Assintiated timer</param>
+        /// <param name="timer">Associated timer</param>
         /// <param name="dayInMonth">Restart day in month</param>
         /// <param name="time">Restart Time</param>
         public static DateTime ScheduleMonthly(System.Threading.Timer timer, Int32 dayInMonth, DateTime time)
@@ -293,7 +293,7 @@ namespace SolneDor.ServerExtensionProcessController
         }
 
         /// <summary>
-        /// Gets or sets processs startup parameters
+        /// Gets or sets process startup parameters
         /// </summary>
         public ProcessStartInfo StartInfo
         {
@@ -304,7 +304,7 @@ namespace SolneDor.ServerExtensionProcessController
         public event ProcessExitHandler ProcessExited;
 
         /// <summary>
-        /// Intdicates whether the process is responsable
+        /// Indicates whether the process is responsive
         /// </summary>
         public bool IsResponsive
         {
